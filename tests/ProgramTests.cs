@@ -37,7 +37,7 @@ public class ProgramTests
         using Process process = Process.Start(psi)!;
         string output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
-        string[] logs = Directory.Exists(Path.Combine(home, "Desktop")) ? Directory.GetFiles(Path.Combine(home, "Desktop")) : [];
+        string[] logs = Directory.GetFiles(Path.Combine(home, "Desktop"));
         return (process.ExitCode, output, logs.Length == 1 ? File.ReadAllText(logs[0]) : "");
     }
 
