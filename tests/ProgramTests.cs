@@ -28,13 +28,16 @@ public class ProgramTests
     (int exit, string output, string log) Run(string exe, params (string name, string value)[] env)
     {
         var psi = new ProcessStartInfo(Path.Combine(Root, "stubs/run"), exe) { RedirectStandardOutput = true };
-        foreach (string name in new[] { "PRODUCT_TYPE", "DISM_EXIT", "POWERSHELL_EXIT", "WINDIR" })
+        foreach (string name in new[] { "PRODUCT_TYPE", "DISM_EXIT", "POWERSHELL_EXIT", "POWERSHELL_ERRORS", "WINDIR" })
             psi.Environment.Remove(name);
         psi.Environment["HOME"] = home;
         psi.Environment["MONO_REGISTRY_PATH"] = registry;
         foreach (var (name, value) in env)
             psi.Environment[name] = value;
         using Process process = Process.Start(psi)!;
+        // A hung run is killed, so it fails on its exit code rather than stalling the tests.
+        if (!process.WaitForExit(60000))
+            process.Kill(true);
         string output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         string[] logs = Directory.GetFiles(Path.Combine(home, "Desktop"));
@@ -54,15 +57,27 @@ public class ProgramTests
         Assert.Contains("Completed IIS Resources Pre-Reqs", log);
     }
 
-    [Fact]
-    public void ConfigureIIS7OnWorkstationEnablesEachFeatureWithDism()
+    [Theory]
+    [InlineData("161")]
+    [InlineData("48")]  // Professional
+    [InlineData("121")] // Education
+    public void ConfigureIIS7OnWorkstationEnablesEachFeatureWithDism(string productType)
     {
         Key(CurrentVersion, "ProductName", "Windows 11 Enterprise");
-        var (exit, output, log) = Run(ConfigureIIS7, ("PRODUCT_TYPE", "161"));
+        var (exit, output, log) = Run(ConfigureIIS7, ("PRODUCT_TYPE", productType));
         Assert.Equal(0, exit);
         Assert.Equal(10, Regex.Matches(output, @"Installing IIS-[\w-]+ \.\. 100% Complete").Count);
         Assert.Contains("OS Workstation", log);
         Assert.DoesNotContain("Add-WindowsFeature", log);
+    }
+
+    [Fact]
+    public void ConfigureIIS7OnServerIsNotStalledByPowerShellErrorOutput()
+    {
+        Key(CurrentVersion, "ProductName", "Windows Server 2019 Standard");
+        var (exit, _, log) = Run(ConfigureIIS7, ("POWERSHELL_ERRORS", "200000"));
+        Assert.Equal(0, exit);
+        Assert.Contains("Completed IIS Resources Pre-Reqs", log);
     }
 
     [Fact]

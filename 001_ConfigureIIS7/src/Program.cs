@@ -16,6 +16,8 @@ namespace ConfigureIIS7
         // Win10
         const uint PRODUCT_ENTERPRISE = 0x00000004;
         const uint PRODUCT_WINDOWS_11 = 161;
+        const uint PRODUCT_PROFESSIONAL = 0x00000030;
+        const uint PRODUCT_EDUCATION = 0x00000079;
 
         // Win2012R2
         const uint PRODUCT_SERVER_DATACENTER = 8;
@@ -47,7 +49,7 @@ namespace ConfigureIIS7
             {
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.UseShellExecute = false;
-                psi.RedirectStandardError = true;
+                psi.RedirectStandardError = false;
                 psi.RedirectStandardOutput = true;
                 psi.FileName = "powershell.exe";
                 string windir_strSysDir = System.Environment.GetEnvironmentVariable("WINDIR");
@@ -101,6 +103,8 @@ namespace ConfigureIIS7
                     case PRODUCT_ULTIMATE:
                     case PRODUCT_ENTERPRISE:
                     case PRODUCT_WINDOWS_11:
+                    case PRODUCT_PROFESSIONAL:
+                    case PRODUCT_EDUCATION:
                         ws = true; break;
                     default: 
                         break;
@@ -140,9 +144,10 @@ namespace ConfigureIIS7
                                 string result = phdl.StandardOutput.ReadToEnd();
                                 phdl.WaitForExit();
                                 // Zero and 3010 count as success, 3010 meaning a reboot is
-                                // pending; any other positive code throws, but the catch below
-                                // only prints it, so the loop moves on to the next feature.
-                                if (phdl.ExitCode > 0 && phdl.ExitCode != 3010)   // success/3010: pending reboot
+                                // pending; any other code, negative HRESULTs included, throws, but
+                                // the catch below only prints it, so the loop moves on to the next
+                                // feature.
+                                if (phdl.ExitCode != 0 && phdl.ExitCode != 3010)   // success/3010: pending reboot
                                     throw new Exception(winFeature + string.Format(": ({0}) ", phdl.ExitCode) + result);
                                 Console.WriteLine("100% Complete");
                             }
@@ -192,8 +197,8 @@ namespace ConfigureIIS7
                     process.Start();
 
                     // Output is read to the end before WaitForExit so a full stdout pipe cannot
-                    // stall the child while this process waits on it. Standard error is redirected
-                    // but never read.
+                    // stall the child while this process waits on it. Standard error is not
+                    // redirected, as nothing here reads it, so it cannot stall the child either.
                     response = process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
                     // Splitting on '\r' alone leaves the '\n' at the start of each piece, so every
