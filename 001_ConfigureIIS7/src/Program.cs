@@ -15,7 +15,7 @@ namespace ConfigureIIS7
 
         // Win10
         const uint PRODUCT_ENTERPRISE = 0x00000004;
-        const uint PRODUCT_WINDOWS_11 = 161;
+        const uint PRODUCT_PRO_WORKSTATION = 161;
         const uint PRODUCT_PROFESSIONAL = 0x00000030;
         const uint PRODUCT_EDUCATION = 0x00000079;
 
@@ -52,7 +52,7 @@ namespace ConfigureIIS7
                 psi.RedirectStandardError = false;
                 psi.RedirectStandardOutput = true;
                 psi.FileName = "powershell.exe";
-                string windir_strSysDir = System.Environment.GetEnvironmentVariable("WINDIR");
+                string windir = System.Environment.GetEnvironmentVariable("WINDIR");
                 string response = "";
                 Process process = new Process();
                 process.StartInfo = psi;
@@ -64,17 +64,17 @@ namespace ConfigureIIS7
 
                 // The 64-bit view is opened explicitly so a 32-bit build of this program reads the
                 // native CurrentVersion key instead of a redirected one.
-                RegistryKey os_RVk64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);// LocalMachine and OpenSubKey has bad Guid inheritance across 64/32bit Chasms
-                RegistryKey os_RVk = os_RVk64.OpenSubKey(@"SOFTWARE\MicroSoft\Windows NT\CurrentVersion", false);
+                RegistryKey localMachine64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);// LocalMachine and OpenSubKey has bad Guid inheritance across 64/32bit Chasms
+                RegistryKey currentVersionKey = localMachine64.OpenSubKey(@"SOFTWARE\MicroSoft\Windows NT\CurrentVersion", false);
                 // Fallback to the Wow6432Node path if the native key cannot be opened.
-                if (os_RVk == null)
-                    os_RVk = os_RVk64.OpenSubKey(@"SOFTWARE\Wow6432Node\MicroSoft\Windows NT\CurrentVersion", false);
-                if (os_RVk == null)
+                if (currentVersionKey == null)
+                    currentVersionKey = localMachine64.OpenSubKey(@"SOFTWARE\Wow6432Node\MicroSoft\Windows NT\CurrentVersion", false);
+                if (currentVersionKey == null)
                     throw new Exception(@"Registry.LocalMachine SOFTWARE\MicroSoft\Windows NT\CurrentVersion is inaccessible");
 
                 // Throws NullReferenceException if ProductName is absent; the outer catch logs it
                 // and returns 1.
-                string productName = os_RVk.GetValue("ProductName").ToString();
+                string productName = currentVersionKey.GetValue("ProductName").ToString();
 
 
 
@@ -102,7 +102,7 @@ namespace ConfigureIIS7
                         break;
                     case PRODUCT_ULTIMATE:
                     case PRODUCT_ENTERPRISE:
-                    case PRODUCT_WINDOWS_11:
+                    case PRODUCT_PRO_WORKSTATION:
                     case PRODUCT_PROFESSIONAL:
                     case PRODUCT_EDUCATION:
                         ws = true; break;
@@ -220,7 +220,7 @@ namespace ConfigureIIS7
                 // The appcmd steps run on both paths; on a workstation they follow the dism loop,
                 // whose per-feature failures are only written to the console, so a missing feature
                 // surfaces here as a nonzero appcmd exit.
-                psi.Arguments = windir_strSysDir + "\\System32\\inetsrv\\appcmd unlock config /section:anonymousAuthentication";
+                psi.Arguments = windir + "\\System32\\inetsrv\\appcmd unlock config /section:anonymousAuthentication";
                 streamWriter.WriteLine(psi.Arguments);
                 streamWriter.Flush();
                 // The same Process object is restarted with new arguments; psi still names
@@ -238,7 +238,7 @@ namespace ConfigureIIS7
                     throw new Exception("Failure: " + response);
                 streamWriter.WriteLine(response);
 
-                psi.Arguments = windir_strSysDir + "\\System32\\inetsrv\\appcmd unlock config /section:windowsAuthentication";
+                psi.Arguments = windir + "\\System32\\inetsrv\\appcmd unlock config /section:windowsAuthentication";
                 streamWriter.WriteLine(psi.Arguments);
                 streamWriter.Flush();
                 process.StartInfo = psi;
