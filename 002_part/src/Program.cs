@@ -12,7 +12,7 @@ class Program
         string registryPath = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
         string targetDisplayName = "Microsoft .NET 8.0.11 - Windows Server Hosting";
 
-        int fileserver = 1;
+        int exitCode = 1;
 
         using (RegistryKey uninstallKey = Registry.LocalMachine.OpenSubKey(registryPath))
         {
@@ -31,7 +31,7 @@ class Program
                             // and ignores case, so other versions do not count.
                             if (displayNameObj != null && string.Equals(displayNameObj.ToString(), targetDisplayName, StringComparison.OrdinalIgnoreCase))
                             {
-                                fileserver = 0;
+                                exitCode = 0;
                                 // One match settles the result, so the rest of the subkeys are not
                                 // opened.
                                 break;
@@ -44,6 +44,6 @@ class Program
 
         }
 
-        return fileserver;
+        return exitCode;
     }
 }
