@@ -8,8 +8,8 @@ using Xunit;
 public class ProgramTests
 {
     static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
-    static readonly string ConfigureIIS7 = Path.Combine(Root, "001_ConfigureIIS7/bin/Debug/net48/ConfigureIIS7.exe");
-    static readonly string CheckHostingBundle = Path.Combine(Root, "002_part/bin/Debug/net48/CheckHostingBundle.exe");
+    static readonly string ConfigureIIS7 = Path.Combine(Root, "ConfigureIIS7/bin/Debug/net48/ConfigureIIS7.exe");
+    static readonly string CheckHostingBundle = Path.Combine(Root, "CheckHostingBundle/bin/Debug/net48/CheckHostingBundle.exe");
     const string CurrentVersion = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
     const string Uninstall = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
 
